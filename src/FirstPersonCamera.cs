@@ -59,6 +59,8 @@ namespace MotoFirstPerson
         /// </summary>
         private static IntPtr _localAnimPtr = IntPtr.Zero;
 
+        public static bool IsLocalAnimation(AvatarAnimation anim) => anim != null && anim.Pointer == _localAnimPtr;
+
         private static bool _announced;          // one-time log of the first placement
         private static bool _headMissingLogged;
         private static bool _placeFailed;

@@ -2,6 +2,8 @@ using System;
 using MelonLoader;
 using UnityEngine.InputSystem;
 
+[assembly: MelonInfo(typeof(MotoFirstPerson.MfpMod), "MotoFirstPerson", "1.0.0", "MotoFirstPerson")]
+
 namespace MotoFirstPerson
 {
     internal class MfpConfig
