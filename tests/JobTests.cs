@@ -143,14 +143,15 @@ namespace MotoFirstPerson.Tests
         [Fact]
         public void ChassisKeepsItsCarsAndTakesOverWithItsOwnFirstPerson()
         {
-            string[] output = Run("chassis profile van;ride van;key V;frame;ride pickup;key V;frame;chassis fp on;frame", chassis: true);
+            string[] output = Run("chassis profile van;ride van;key V;frame;ride pickup;key V;frame;ride s1_street_motorcycle;frame;chassis fp on;frame", chassis: true);
             Assert.Contains("[MotoFirstPerson] Chassis found (FirstPersonActive ok, For() ok). " +
                             "Chassis keeps first person for its cars; this mod covers bikes and cars without a Chassis profile.", output);
             string[] frames = Frames(output);
             Assert.EndsWith(Off, frames[0]);
             Assert.EndsWith("near 0.03 DisableHead False shadow-only 0", frames[1]);
+            Assert.EndsWith("near 0.03 DisableHead True shadow-only 2", frames[2]);
             Assert.Contains("[MotoFirstPerson] First person off (Chassis first person took over).", output);
-            Assert.EndsWith(Off, frames[2]);
+            Assert.EndsWith(Off, frames[3]);
         }
     }
 }
