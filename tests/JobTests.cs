@@ -99,8 +99,8 @@ namespace MotoFirstPerson.Tests
         {
             string[] frames = Frames(Run(Bike + ";sensitivity 2;mouse 10 0;frame;mouse 0 -5;frame"));
             // 0.6 x 1 x 2 per unit: 12 degrees right, then 6 down.
-            Near(new[] { 0.2079f, 0f, 0.9781f }, frames[1].Substring(frames[1].IndexOf("forward")));
-            Near(new[] { 0.2068f, -0.1045f, 0.9728f }, frames[2].Substring(frames[2].IndexOf("forward")));
+            Forward(new[] { 0.2079f, 0f, 0.9781f }, frames[1]);
+            Forward(new[] { 0.2068f, -0.1045f, 0.9728f }, frames[2]);
         }
 
         [Fact]
@@ -110,10 +110,10 @@ namespace MotoFirstPerson.Tests
                                          "typing off;key V;frame;key V;frame"));
             // Yaw 130 right, pitch 70 up.
             float[] clamped = { 0.262f, 0.9397f, -0.2198f };
-            Near(clamped, frames[1].Substring(frames[1].IndexOf("forward")));
-            Near(clamped, frames[2].Substring(frames[2].IndexOf("forward")));
-            Near(clamped, frames[3].Substring(frames[3].IndexOf("forward")));
-            Near(new[] { 0f, 0f, 1f }, frames[5].Substring(frames[5].IndexOf("forward")));
+            Forward(clamped, frames[1]);
+            Forward(clamped, frames[2]);
+            Forward(clamped, frames[3]);
+            Forward(new[] { 0f, 0f, 1f }, frames[5]);
         }
 
         [Fact]

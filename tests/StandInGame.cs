@@ -46,15 +46,14 @@ namespace MotoFirstPerson.Tests
 
         public static string[] Frames(string[] output) => output.Where(l => l.StartsWith("lens ")).ToArray();
 
-        // A frame line's lens position, forward and up, nine numbers.
-        public static float[] Lens(string frame) =>
-            Regex.Matches(frame, @"-?\d+\.\d+").Take(9).Select(m => float.Parse(m.Value, CultureInfo.InvariantCulture)).ToArray();
-
+        // The lens position, forward and up of a frame line (or from its forward on), each within 0.002.
         public static void Near(float[] expected, string frame)
         {
-            float[] lens = Lens(frame);
+            float[] lens = Regex.Matches(frame, @"-?\d+\.\d+").Take(9).Select(m => float.Parse(m.Value, CultureInfo.InvariantCulture)).ToArray();
             for (int i = 0; i < expected.Length; i++) Assert.True(Math.Abs(expected[i] - lens[i]) < 0.002f, $"{string.Join(" ", expected)} vs {frame}");
         }
+
+        public static void Forward(float[] expected, string frame) => Near(expected, frame.Substring(frame.IndexOf("forward")));
 
         public const string Off = "near 0.3 DisableHead False shadow-only 0";
     }
