@@ -25,7 +25,7 @@ namespace MotoFirstPerson
     // First person for land vehicles:
     //   bikes   (motorcycles and bicycles)
     //   any car (only while Chassis has no profile for it and CarsWithoutChassis is on)
-    internal static partial class FirstPersonCamera
+    internal static class FirstPersonCamera
     {
         public static bool Active { get; private set; }
 
